@@ -74,4 +74,49 @@ public sealed partial class AppSettings : ObservableObject
         MaxConcurrent = Math.Clamp(MaxConcurrent, 1, 5);
         SpeedLimitKbps = Math.Max(0, SpeedLimitKbps);
     }
+
+    /// <summary>
+    /// A missing or corrupt file gives the defaults, and a missing or mistyped key gives that
+    /// key's default; the result is normalized.
+    /// </summary>
+    public static AppSettings Load(string path)
+    {
+        var settings = new AppSettings();
+        try
+        {
+            if (JsonNode.Parse(File.ReadAllText(path)) is JsonObject json)
+            {
+                settings.DownloadDir = Read(json, nameof(DownloadDir), settings.DownloadDir);
+                settings.ChunkCount = Read(json, nameof(ChunkCount), settings.ChunkCount);
+                settings.MaxConcurrent = Read(json, nameof(MaxConcurrent), settings.MaxConcurrent);
+                settings.SpeedLimitKbps = Read(json, nameof(SpeedLimitKbps), settings.SpeedLimitKbps);
+                settings.OpenFolderWhenDone = Read(json, nameof(OpenFolderWhenDone), settings.OpenFolderWhenDone);
+                settings.StartWithWindows = Read(json, nameof(StartWithWindows), settings.StartWithWindows);
+                settings.AutoCheckUpdate = Read(json, nameof(AutoCheckUpdate), settings.AutoCheckUpdate);
+                settings.MinimizeToTray = Read(json, nameof(MinimizeToTray), settings.MinimizeToTray);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+        settings.Normalize();
+        return settings;
+    }
+
+    public void Save(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        var json = new JsonObject
+        {
+            [nameof(DownloadDir)] = DownloadDir, [nameof(ChunkCount)] = ChunkCount,
+            [nameof(MaxConcurrent)] = MaxConcurrent, [nameof(SpeedLimitKbps)] = SpeedLimitKbps,
+            [nameof(OpenFolderWhenDone)] = OpenFolderWhenDone, [nameof(StartWithWindows)] = StartWithWindows,
+            [nameof(AutoCheckUpdate)] = AutoCheckUpdate, [nameof(MinimizeToTray)] = MinimizeToTray
+        };
+        File.WriteAllText(path, json.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+    }
+
+    private static T Read<T>(JsonObject json, string key, T fallback)
+    {
+        try { return json[key] is { } node ? node.GetValue<T>() : fallback; }
+        catch (Exception ex) when (ex is InvalidOperationException or FormatException) { return fallback; }
+    }
 }
