@@ -29,6 +29,7 @@ namespace ObneTix.App.Views
         /// </summary>
         protected ChromeWindow()
         {
+            SetResourceReference(StyleProperty, typeof(ChromeWindow));
             CommandBindings.Add(new CommandBinding(SystemCommands.MinimizeWindowCommand, (_, _) => SystemCommands.MinimizeWindow(this)));
             CommandBindings.Add(new CommandBinding(SystemCommands.MaximizeWindowCommand, (_, _) => SystemCommands.MaximizeWindow(this)));
             CommandBindings.Add(new CommandBinding(SystemCommands.RestoreWindowCommand, (_, _) => SystemCommands.RestoreWindow(this)));
