@@ -1,19 +1,27 @@
 using System.Net;
 using System.Net.Sockets;
+using ObneTix.App.Models;
 using ObneTix.App.Services;
 
 namespace ObneTix.Tests;
 
 public class SignInTests
 {
-    [Fact]
-    public async Task WechatQrSignInKeepsTokenAndBaiduQrBindsThatUser()
+    /// <summary>A WeChat login code and the QR that the window shows for it.</summary>
+    private static async Task<(StubHost Host, ApiClient Api, WechatLoginInfo Login, WechatQrSession Session, WechatQrHandle Handle)> BeginWechatAsync()
     {
         var host = await StubHost.Shared;
         var api = host.Api();
         var login = (await api.GetWechatLoginAsync(default)).Data!;
-        using var session = new WechatQrSession(api.BaseUri);
-        var handle = await session.BeginAsync(new Uri(login.Url), default);
+        var session = new WechatQrSession(api.BaseUri);
+        return (host, api, login, session, await session.BeginAsync(new Uri(login.Url), default));
+    }
+
+    [Fact]
+    public async Task WechatQrSignInKeepsTokenAndBaiduQrBindsThatUser()
+    {
+        var (host, api, login, session, handle) = await BeginWechatAsync();
+        using var _ = session;
         Assert.NotEmpty(handle.Image);
         Assert.Equal(WechatScanStage.Waiting, (await session.PollAsync(handle.Uuid, default)).Stage);
 
@@ -50,11 +58,8 @@ public class SignInTests
     [Fact]
     public async Task CancelledScanAndUnknownLoginCodeAreReported()
     {
-        var host = await StubHost.Shared;
-        var api = host.Api();
-        var login = (await api.GetWechatLoginAsync(default)).Data!;
-        using var session = new WechatQrSession(api.BaseUri);
-        var handle = await session.BeginAsync(new Uri(login.Url), default);
+        var (host, api, _, session, handle) = await BeginWechatAsync();
+        using var _ = session;
         await host.StubAsync("stub/wechat/cancel?uuid=" + handle.Uuid);
         Assert.Equal(WechatScanStage.Cancelled, (await session.PollAsync(handle.Uuid, default)).Stage);
 

@@ -54,7 +54,7 @@ public sealed class UpdateService(ApiClient api, string updatesDir, string curre
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (InvalidDataException ex) { throw new ApiException("更新包已损坏，请重新下载", ex); }
-        catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException or OperationCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException)
         {
             throw new ApiException("更新包下载失败：" + ex.Message, ex);
         }
