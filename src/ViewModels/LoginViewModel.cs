@@ -90,7 +90,11 @@ public sealed partial class LoginViewModel : ObservableObject
         _ = WechatLoginAsync();
     }
 
-    [RelayCommand]
+    /// <summary>
+    /// Concurrent runs are allowed so that a refresh can start while an earlier attempt is still
+    /// polling; the earlier one is cancelled below.
+    /// </summary>
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task WechatLoginAsync()
     {
         if (_stopped || Volatile.Read(in _loginCompleted) != 0) return;
@@ -176,8 +180,9 @@ public sealed partial class LoginViewModel : ObservableObject
         finally
         {
             // After a successful login the button keeps the success text set by
-            // CompleteLoginAsync.
-            if (Volatile.Read(in _loginCompleted) == 0)
+            // CompleteLoginAsync; a cancelled attempt leaves the newer attempt's state alone.
+            if (Volatile.Read(in _loginCompleted) == 0
+                && !cancellationToken.IsCancellationRequested)
             {
                 IsWechatWaiting = false;
                 WechatButtonText = "刷新微信二维码";
