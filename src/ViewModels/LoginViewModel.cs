@@ -532,7 +532,7 @@ public sealed partial class LoginViewModel : ObservableObject
         }
         try
         {
-            global::System.Windows.Clipboard.SetText(AuthUrl);
+            Clipboard.SetText(AuthUrl);
             CopyHint = "授权链接已复制";
         }
         catch (Exception)
