@@ -23,7 +23,7 @@ public sealed partial class PackageCardViewModel : ObservableObject
     private bool _expanded;
 }
 
-/// <summary>Drives the purchase wizard a·套餐选择 → b·微信扫码支付中 → c·支付成功/失败 in place.</summary>
+/// <summary>Drives the purchase wizard 套餐选择 → 微信扫码支付中 → 支付成功/失败 in place.</summary>
 public sealed partial class PurchaseViewModel : ObservableObject
 {
     public const bool ExpandOnClick = true;
@@ -236,8 +236,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
             }
 
             // A missing or non-positive expiry falls back to 900 s, shown as "15:00".
-            var seconds = order.ExpiresIn > 0 ? order.ExpiresIn : 900;
-            SecondsLeft = seconds;
+            SecondsLeft = order.ExpiresIn > 0 ? order.ExpiresIn : 900;
             Stage = PurchaseStage.Paying;
             StatusHint = "";
             _countdown.Start();
